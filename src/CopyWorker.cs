@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using Logger;
+
+/// <summary>
+/// Copies the server executable into SelectedPath on a background thread.
+/// </summary>
+public sealed class CopyWorker
+{
+  public AutoResetEvent CopyCompleted;
+
+  public CopyWorker()
+  {
+    this.CopyCompleted = new AutoResetEvent(false);
+  }
+
+  public void CopyFiles()
+  {
+    try
+    {
+      string sourceFileName = Application.StartupPath + "\\Database\\Study Server.EXE";
+      string str = SettingsForm.SelectedPath;
+      if (!str.EndsWith("\\"))
+        str += "\\";
+      if (!Directory.Exists(str))
+        Directory.CreateDirectory(str);
+      Logger.LoggerClient.Log.LogInformation("StudyServerConfig", new string[1]
+      {
+        "\u6CE8\u518Cservice"
+      });
+      // Signaled before the copy starts, which only releases the 2-second wait in StartCopy;
+      // ProgressForm itself detects completion from the file sizes.
+      this.CopyCompleted.Set();
+      // Overwrites any existing copy. Any failure is logged and shown in a message box.
+      File.Copy(sourceFileName, str + "Study Server.EXE", true);
+    }
+    catch (Exception ex)
+    {
+      Logger.LoggerClient.Log.LogInformation("StudyServerConfig", new string[1]
+      {
+        ex.ToString()
+      });
+      int num = (int) MessageBox.Show(ex.ToString(), "Exception");
+    }
+  }
+}
