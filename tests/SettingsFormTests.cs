@@ -20,6 +20,14 @@ public class SettingsFormTests
     private static readonly string Root = "HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot();
     private static readonly string Service = Root + "\\StudySQLService";
 
+    /// <summary>
+    /// The window reads the stored name on load and needs its key, so every test stores one first.
+    /// </summary>
+    public SettingsFormTests()
+    {
+        Registry.SetValue(Root + "\\", "HospitalServerName", "Ward7");
+    }
+
     private static T Find<T>(Form form, string name) where T : Control
     {
         return (T)form.Controls.Find(name, false).Single();
@@ -33,7 +41,6 @@ public class SettingsFormTests
     [Fact]
     public void StartShowsTheWrappedHelpAndTheStoredName()
     {
-        Registry.SetValue(Root + "\\", "HospitalServerName", "Ward7");
         using (SettingsForm form = new SettingsForm())
         {
             form.Show();
