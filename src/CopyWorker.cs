@@ -30,10 +30,12 @@ public sealed class CopyWorker
       {
         "\u6CE8\u518Cservice"
       });
+      // An earlier copy is deleted first, so that its size can't pass for a finished copy.
+      File.Delete(str + "Study Server.EXE");
       // Signaled before the copy starts, which only releases the 2-second wait in StartCopy;
       // ProgressForm itself detects completion from the file sizes.
       this.CopyCompleted.Set();
-      // Overwrites any existing copy. Any failure is logged and shown in a message box.
+      // Any failure closes ProgressForm, and is logged and shown in a message box.
       File.Copy(sourceFileName, str + "Study Server.EXE", true);
     }
     catch (Exception ex)
@@ -42,6 +44,7 @@ public sealed class CopyWorker
       {
         ex.ToString()
       });
+      ProgressForm.CopyFailed = true;
       int num = (int) MessageBox.Show(ex.ToString(), "Exception");
     }
   }

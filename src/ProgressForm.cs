@@ -9,6 +9,9 @@ using Logger;
 public sealed class ProgressForm : Form
 {
   public static bool CopyStarted = false;
+  /// <summary>Set by CopyWorker when the copy fails; the dialog then closes with Abort.</summary>
+  public static bool CopyFailed = false;
+  private System.Threading.Timer progressTimer;
   private IContainer components;
   private Label label1;
   private ProgressBar progressBar1;
@@ -27,6 +30,11 @@ public sealed class ProgressForm : Form
   {
     if (!ProgressForm.CopyStarted)
       return;
+    if (ProgressForm.CopyFailed)
+    {
+      this.DialogResult = DialogResult.Abort;
+      return;
+    }
     try
     {
       string str = SettingsForm.SelectedPath;
@@ -69,8 +77,10 @@ public sealed class ProgressForm : Form
 
   private void StartCopy()
   {
-    // The timer object is not kept in a field; the callback does nothing until CopyStarted is set.
-    new System.Threading.Timer(new TimerCallback(this.CheckCopyProgress), (object) null, 0, 10);
+    ProgressForm.CopyFailed = false;
+    // The timer lives as long as the form and is disposed with it; the callback does nothing until
+    // CopyStarted is set.
+    this.progressTimer = new System.Threading.Timer(new TimerCallback(this.CheckCopyProgress), (object) null, 0, 10);
     string str1 = Application.StartupPath + "\\Database\\Study Server.EXE";
     FileInfo fileInfo = new FileInfo(str1);
     // The bar's maximum is the source size in bytes, so the target's size can be used directly as
@@ -88,6 +98,8 @@ public sealed class ProgressForm : Form
   {
     if (disposing && this.components != null)
       this.components.Dispose();
+    if (disposing && this.progressTimer != null)
+      this.progressTimer.Dispose();
     base.Dispose(disposing);
   }
 

@@ -45,17 +45,20 @@ public sealed class SettingsForm : Form
 
     private void MainForm_Load(object sender, EventArgs e)
     {
-        // If the value is absent, the empty-string default is used, so ToString never sees null.
-        this.textBox3.Text = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\", "HospitalServerName", (object)string.Empty).ToString();
+        // An absent value reads as the empty-string default, and an absent key can read as null,
+        // which Convert.ToString also turns into the empty string.
+        this.textBox3.Text = Convert.ToString(Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\", "HospitalServerName", (object)string.Empty));
         // A name already announced by another machine disables the confirm button until the text
         // is edited, since textBox3_TextChanged turns it back on.
         if (!this.IsNameUsedByOtherServer(this.textBox3.Text))
             return;
         // A throwaway TopMost owner keeps the message above other windows.
-        int num1 = (int)MessageBox.Show((IWin32Window)new Form()
+        Form owner = new Form()
         {
             TopMost = true
-        }, "医院网络名中不能含有下划线等字符，请重新输入网络服务器标识名称", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+        };
+        int num1 = (int)MessageBox.Show((IWin32Window)owner, "医院网络名中不能含有下划线等字符，请重新输入网络服务器标识名称", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+        owner.Dispose();
         this.button1.Enabled = false;
     }
 
@@ -111,10 +114,12 @@ public sealed class SettingsForm : Form
         this.button1.Enabled = false;
         if (this.IsNameUsedByOtherServer(this.textBox3.Text))
         {
-            int num1 = (int)MessageBox.Show((IWin32Window)new Form()
+            Form owner = new Form()
             {
                 TopMost = true
-            }, "医院网络名中不能含有下划线等字符，请重新输入网络服务器标识名称", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            };
+            int num1 = (int)MessageBox.Show((IWin32Window)owner, "医院网络名中不能含有下划线等字符，请重新输入网络服务器标识名称", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            owner.Dispose();
         }
         else
         {
@@ -131,7 +136,13 @@ public sealed class SettingsForm : Form
             if (serviceController.Status == ServiceControllerStatus.Running)
             {
                 serviceController.Stop();
-                serviceController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 20));
+                try
+                {
+                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 20));
+                }
+                catch (System.ServiceProcess.TimeoutException)
+                {
+                }
                 if (serviceController.Status == ServiceControllerStatus.Running || serviceController.Status == ServiceControllerStatus.StopPending)
                 {
                     Logger.LoggerClient.Log.LogWarning("StudyServerConfig", new string[1]
@@ -156,11 +167,18 @@ public sealed class SettingsForm : Form
                     "StudyServerConfig_Main.cs \u542F\u52A8Study Server"
                 });
                 // A service left in another state, such as StartPending, is not started here.
-                // Exceptions from Start or the wait are logged only, and setup goes on.
+                // A service not running after the wait brings the failure message; other exceptions
+                // from Start are logged only, and setup goes on.
                 if (serviceController.Status == ServiceControllerStatus.Stopped || serviceController.Status == ServiceControllerStatus.Paused)
                 {
                     serviceController.Start();
-                    serviceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 20));
+                    try
+                    {
+                        serviceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 20));
+                    }
+                    catch (System.ServiceProcess.TimeoutException)
+                    {
+                    }
                     if (serviceController.Status != ServiceControllerStatus.Running)
                     {
                         Logger.LoggerClient.Log.LogError("StudyServerConfig", new string[1] {
@@ -177,6 +195,7 @@ public sealed class SettingsForm : Form
                     ex.ToString()
                 });
             }
+            serviceController.Close();
             // When checked, the folder in textBox2 goes into omgcc and the executable name into
             // omgcc1, then the copy runs; when unchecked, both are cleared.
             if (this.checkBox1.Checked)
@@ -186,10 +205,13 @@ public sealed class SettingsForm : Form
                 // Must be assigned before ProgressForm is constructed.
                 SettingsForm.SelectedPath = this.textBox2.Text;
                 // The application exits only if the copy finished; otherwise this form stays open.
-                if (new ProgressForm().ShowDialog() == DialogResult.OK)
+                using (ProgressForm progressForm = new ProgressForm())
                 {
-                    Application.Exit();
-                    return;
+                    if (progressForm.ShowDialog() == DialogResult.OK)
+                    {
+                        Application.Exit();
+                        return;
+                    }
                 }
             }
             else

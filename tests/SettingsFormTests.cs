@@ -21,7 +21,7 @@ public class SettingsFormTests
     private static readonly string Service = Root + "\\StudySQLService";
 
     /// <summary>
-    /// The window reads the stored name on load and needs its key, so every test stores one first.
+    /// Every test starts with a stored name.
     /// </summary>
     public SettingsFormTests()
     {
@@ -123,6 +123,34 @@ public class SettingsFormTests
     }
 
     [Fact]
+    public void ConfirmKillsAServiceThatDoesNotStopInTimeAndSavesTheInstance()
+    {
+        Registry.SetValue(Service, "DBInstance", "old");
+        StringWriter log = new StringWriter();
+        TextWriter standardError = Console.Error;
+        ServiceController.Unresponsive.Add("Study Server");
+        try
+        {
+            using (SettingsForm form = new SettingsForm())
+            {
+                form.Show();
+                Find<RadioButton>(form, "radioButton1").Checked = true;
+                Console.SetError(log);
+                Find<Button>(form, "button1").PerformClick();
+                Assert.True(form.IsDisposed);
+            }
+        }
+        finally
+        {
+            Console.SetError(standardError);
+            ServiceController.Unresponsive.Remove("Study Server");
+            new ServiceController("Study Server").Start();
+        }
+        Assert.Contains("Study Server stop timed out, killing process", log.ToString());
+        Assert.Equal("localhost", Registry.GetValue(Service, "DBInstance", null));
+    }
+
+    [Fact]
     public void SharingCopiesTheServerIntoANewFolder()
     {
         // Under the test host the program folder is the host's, so the server executable that the
@@ -145,6 +173,14 @@ public class SettingsFormTests
                 Find<Button>(form, "button1").PerformClick();
                 Assert.True(form.IsDisposed);
             }
+            // Once the dialog is gone, its progress checks stop too.
+            Thread.Sleep(50);
+            StringWriter log = new StringWriter();
+            TextWriter standardError = Console.Error;
+            Console.SetError(log);
+            Thread.Sleep(200);
+            Console.SetError(standardError);
+            Assert.Equal(string.Empty, log.ToString());
             Assert.Equal(folder, Registry.GetValue(Service, "omgcc", null));
             Assert.Equal("Study Server.EXE", Registry.GetValue(Service, "omgcc1", null));
             Assert.Equal(File.ReadAllBytes(Path.Combine(database, "Study Server.EXE")), File.ReadAllBytes(Path.Combine(folder, "Study Server.EXE")));
