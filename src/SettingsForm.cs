@@ -65,7 +65,7 @@ public sealed class SettingsForm : Form
     private void LoadTexts()
     {
         this.Text = "内网服务器设置程序";
-        string[] strArray1 = TextWrapper.cy(" 1、单机版的诊所需要设置为“数据库存放在医生自己的电脑上”。2、 客户端想要使用内网服务器，需要客户端同时在注册表中设置指定的网络名称。 3、这个名称会展示到客户端内网服务器选择的列表中。 4、注册表的路径为。", 70).ToArray();
+        string[] strArray1 = TextWrapper.Wrap(" 1、单机版的诊所需要设置为“数据库存放在医生自己的电脑上”。2、 客户端想要使用内网服务器，需要客户端同时在注册表中设置指定的网络名称。 3、这个名称会展示到客户端内网服务器选择的列表中。 4、注册表的路径为。", 70).ToArray();
         int index1 = 0;
         this.label2.Text = string.Empty;
         // The wrapped lines, at most 70 wide, are joined with newlines into one label.
@@ -81,7 +81,7 @@ public sealed class SettingsForm : Form
         this.label1.Text = "标识网络服务器的名称：";
         this.button1.Text = "确定";
         this.checkBox1.Text = "让客户端所有终端都使用此服务器作为内网服务器";
-        List<string> message = TextWrapper.cy("如果这里没有做修改，那么还需要在每一台客户端的电脑上分别单独配置这个参数", 70);
+        List<string> message = TextWrapper.Wrap("如果这里没有做修改，那么还需要在每一台客户端的电脑上分别单独配置这个参数", 70);
         int index2 = message.Count - 1;
         this.label4.Text = string.Empty;
         for (int index3 = 0; index3 <= index2; ++index3)

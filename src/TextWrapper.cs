@@ -7,7 +7,7 @@ using System.Text;
 /// </summary>
 public static class TextWrapper
 {
-    public static List<string> cy(string text, int width)
+    public static List<string> Wrap(string text, int width)
     {
         List<string> lines = new List<string>();
         StringBuilder line = new StringBuilder();

@@ -70,8 +70,8 @@ public class SettingsFormTests
     [Fact]
     public void WrapperStartsANewLineForAFullWidthCharacterThatCrossesTheWidth()
     {
-        Assert.Equal(new[] { "a中", "文b" }, TextWrapper.cy("a中文b", 4));
-        Assert.Empty(TextWrapper.cy(string.Empty, 70));
+        Assert.Equal(new[] { "a中", "文b" }, TextWrapper.Wrap("a中文b", 4));
+        Assert.Empty(TextWrapper.Wrap(string.Empty, 70));
     }
 
     [Fact]
