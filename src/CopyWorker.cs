@@ -9,11 +9,11 @@ using Logger;
 /// </summary>
 public sealed class CopyWorker
 {
-  public AutoResetEvent CopyCompleted;
+  public AutoResetEvent CopyStarting;
 
   public CopyWorker()
   {
-    this.CopyCompleted = new AutoResetEvent(false);
+    this.CopyStarting = new AutoResetEvent(false);
   }
 
   public void CopyFiles()
@@ -21,22 +21,22 @@ public sealed class CopyWorker
     try
     {
       string sourceFileName = Application.StartupPath + "\\Database\\Study Server.EXE";
-      string str = SettingsForm.SelectedPath;
-      if (!str.EndsWith("\\"))
-        str += "\\";
-      if (!Directory.Exists(str))
-        Directory.CreateDirectory(str);
+      string folder = SettingsForm.SelectedPath;
+      if (!folder.EndsWith("\\"))
+        folder += "\\";
+      if (!Directory.Exists(folder))
+        Directory.CreateDirectory(folder);
       Logger.LoggerClient.Log.LogInformation("StudyServerConfig", new string[1]
       {
         "\u6CE8\u518Cservice"
       });
       // An earlier copy is deleted first, so that its size can't pass for a finished copy.
-      File.Delete(str + "Study Server.EXE");
+      File.Delete(folder + "Study Server.EXE");
       // Signaled before the copy starts, which only releases the 2-second wait in StartCopy;
       // ProgressForm itself detects completion from the file sizes.
-      this.CopyCompleted.Set();
+      this.CopyStarting.Set();
       // Any failure closes ProgressForm, and is logged and shown in a message box.
-      File.Copy(sourceFileName, str + "Study Server.EXE", true);
+      File.Copy(sourceFileName, folder + "Study Server.EXE", true);
     }
     catch (Exception ex)
     {
@@ -45,7 +45,7 @@ public sealed class CopyWorker
         ex.ToString()
       });
       ProgressForm.CopyFailed = true;
-      int num = (int) MessageBox.Show(ex.ToString(), "Exception");
+      MessageBox.Show(ex.ToString(), "Exception");
     }
   }
 }

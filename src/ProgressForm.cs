@@ -37,14 +37,14 @@ public sealed class ProgressForm : Form
     }
     try
     {
-      string str = SettingsForm.SelectedPath;
-      if (!str.EndsWith("\\"))
-        str += "\\";
-      FileInfo fileInfo1 = new FileInfo(str + "Study Server.EXE");
+      string folder = SettingsForm.SelectedPath;
+      if (!folder.EndsWith("\\"))
+        folder += "\\";
+      FileInfo target = new FileInfo(folder + "Study Server.EXE");
       // Before the target exists, FileInfo.Length throws and the exception is only logged.
-      this.setPG((int) fileInfo1.Length);
-      FileInfo fileInfo2 = new FileInfo(Application.StartupPath + "\\Database\\Study Server.EXE");
-      if (fileInfo2.Length != fileInfo1.Length)
+      this.SetProgress((int) target.Length);
+      FileInfo source = new FileInfo(Application.StartupPath + "\\Database\\Study Server.EXE");
+      if (source.Length != target.Length)
         return;
       Logger.LoggerClient.Log.LogInformation("StudyServerConfig", new string[1]
       {
@@ -62,16 +62,16 @@ public sealed class ProgressForm : Form
     }
   }
 
-  private void setPG(int i_)
+  private void SetProgress(int value)
   {
     if (this.InvokeRequired)
     {
       // Progress from the timer thread is posted to the UI thread.
-      this.BeginInvoke((Delegate) new ProgressForm.ProgressUpdateDelegate(this.setPG), (object) i_);
+      this.BeginInvoke(new ProgressForm.ProgressUpdateDelegate(this.SetProgress), value);
     }
     else
     {
-      this.progressBar1.Value = i_;
+      this.progressBar1.Value = value;
     }
   }
 
@@ -80,17 +80,16 @@ public sealed class ProgressForm : Form
     ProgressForm.CopyFailed = false;
     // The timer lives as long as the form and is disposed with it; the callback does nothing until
     // CopyStarted is set.
-    this.progressTimer = new System.Threading.Timer(new TimerCallback(this.CheckCopyProgress), (object) null, 0, 10);
-    string str1 = Application.StartupPath + "\\Database\\Study Server.EXE";
-    FileInfo fileInfo = new FileInfo(str1);
+    this.progressTimer = new System.Threading.Timer(new TimerCallback(this.CheckCopyProgress), null, 0, 10);
+    FileInfo source = new FileInfo(Application.StartupPath + "\\Database\\Study Server.EXE");
     // The bar's maximum is the source size in bytes, so the target's size can be used directly as
     // its value.
-    this.progressBar1.Maximum = (int) fileInfo.Length;
-    CopyWorker fileCopy = new CopyWorker();
-    new Thread(new ThreadStart(fileCopy.CopyFiles)).Start();
+    this.progressBar1.Maximum = (int) source.Length;
+    CopyWorker copyWorker = new CopyWorker();
+    new Thread(new ThreadStart(copyWorker.CopyFiles)).Start();
     // Waits up to 2 seconds for the worker to signal that it is about to copy, then lets the timer
     // begin checking.
-    fileCopy.CopyCompleted.WaitOne(2000);
+    copyWorker.CopyStarting.WaitOne(2000);
     ProgressForm.CopyStarted = true;
   }
 
@@ -134,5 +133,5 @@ public sealed class ProgressForm : Form
     this.PerformLayout();
   }
 
-  private delegate void ProgressUpdateDelegate(int p0);
+  private delegate void ProgressUpdateDelegate(int value);
 }
