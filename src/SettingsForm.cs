@@ -65,14 +65,14 @@ public sealed class SettingsForm : Form
     private void LoadTexts()
     {
         this.Text = "内网服务器设置程序";
-        string[] strArray1 = TextWrapper.Wrap(" 1、单机版的诊所需要设置为“数据库存放在医生自己的电脑上”。2、 客户端想要使用内网服务器，需要客户端同时在注册表中设置指定的网络名称。 3、这个名称会展示到客户端内网服务器选择的列表中。 4、注册表的路径为。", 70).ToArray();
+        string[] helpLines = TextWrapper.Wrap(" 1、单机版的诊所需要设置为“数据库存放在医生自己的电脑上”。2、 客户端想要使用内网服务器，需要客户端同时在注册表中设置指定的网络名称。 3、这个名称会展示到客户端内网服务器选择的列表中。 4、注册表的路径为。", 70).ToArray();
         int index1 = 0;
         this.label2.Text = string.Empty;
         // The wrapped lines, at most 70 wide, are joined with newlines into one label.
-        while (index1 <= strArray1.Length - 1)
+        while (index1 <= helpLines.Length - 1)
         {
             Label label2 = this.label2;
-            string str = label2.Text + strArray1[index1] + "\n";
+            string str = label2.Text + helpLines[index1] + "\n";
             label2.Text = str;
             ++index1;
         }
@@ -81,13 +81,13 @@ public sealed class SettingsForm : Form
         this.label1.Text = "标识网络服务器的名称：";
         this.button1.Text = "确定";
         this.checkBox1.Text = "让客户端所有终端都使用此服务器作为内网服务器";
-        List<string> message = TextWrapper.Wrap("如果这里没有做修改，那么还需要在每一台客户端的电脑上分别单独配置这个参数", 70);
-        int index2 = message.Count - 1;
+        List<string> noteLines = TextWrapper.Wrap("如果这里没有做修改，那么还需要在每一台客户端的电脑上分别单独配置这个参数", 70);
+        int index2 = noteLines.Count - 1;
         this.label4.Text = string.Empty;
         for (int index3 = 0; index3 <= index2; ++index3)
         {
             Label label4 = this.label4;
-            label4.Text = label4.Text + message[index3] + "\n";
+            label4.Text = label4.Text + noteLines[index3] + "\n";
         }
         this.label3.Text = "使用这台服务器的客户端电脑名称：";
         this.textBox2.Enabled = false;
@@ -240,8 +240,8 @@ public sealed class SettingsForm : Form
     private bool IsNameUsedByOtherServer(string name)
     {
         Finder finder = new Finder();
-        Finder.LookupItem[] lookupItemArray = (Finder.LookupItem[])null;
-        int num1 = 0;
+        Finder.LookupItem[] servers = (Finder.LookupItem[])null;
+        int polls = 0;
         finder.Run = true;
         try
         {
@@ -249,12 +249,12 @@ public sealed class SettingsForm : Form
             {
                 try
                 {
-                    lookupItemArray = finder.GetServerList();
-                    for (int index = 0; index < lookupItemArray.Length; ++index)
+                    servers = finder.GetServerList();
+                    for (int index = 0; index < servers.Length; ++index)
                     {
-                        if (lookupItemArray[index].Name.ToLowerInvariant().Equals(name.ToLowerInvariant()))
+                        if (servers[index].Name.ToLowerInvariant().Equals(name.ToLowerInvariant()))
                         {
-                            if (!this.IsLocalAddress(lookupItemArray[index].IP.Address.ToString()))
+                            if (!this.IsLocalAddress(servers[index].IP.Address.ToString()))
                                 return true;
                         }
                     }
@@ -263,9 +263,9 @@ public sealed class SettingsForm : Form
                 {
                 }
                 Thread.Sleep(100);
-                ++num1;
+                ++polls;
             }
-            while (num1 < 50);
+            while (polls < 50);
         }
         catch (Exception ex)
         {
@@ -282,19 +282,19 @@ public sealed class SettingsForm : Form
     /// True if the address is loopback or one of this host's own addresses; any DNS failure counts
     /// as not local.
     /// </summary>
-    private bool IsLocalAddress(string p_serverName__)
+    private bool IsLocalAddress(string address)
     {
         try
         {
-            IPAddress[] hostAddresses1 = Dns.GetHostAddresses(p_serverName__);
-            IPAddress[] hostAddresses2 = Dns.GetHostAddresses(Dns.GetHostName());
-            foreach (IPAddress ipAddress1 in hostAddresses1)
+            IPAddress[] addresses = Dns.GetHostAddresses(address);
+            IPAddress[] ownAddresses = Dns.GetHostAddresses(Dns.GetHostName());
+            foreach (IPAddress candidate in addresses)
             {
-                if (IPAddress.IsLoopback(ipAddress1))
+                if (IPAddress.IsLoopback(candidate))
                     return true;
-                foreach (IPAddress ipAddress2 in hostAddresses2)
+                foreach (IPAddress ownAddress in ownAddresses)
                 {
-                    if (ipAddress1.Equals((object)ipAddress2))
+                    if (candidate.Equals((object)ownAddress))
                         return true;
                 }
             }
