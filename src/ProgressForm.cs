@@ -123,8 +123,8 @@ public sealed class ProgressForm : Form
     this.AutoScaleMode = AutoScaleMode.Dpi;
     this.BackColor = Color.AliceBlue;
     this.ClientSize = new Size(379, 120);
-    this.Controls.Add((Control) this.progressBar1);
-    this.Controls.Add((Control) this.label1);
+    this.Controls.Add(this.progressBar1);
+    this.Controls.Add(this.label1);
     this.FormBorderStyle = FormBorderStyle.FixedToolWindow;
     this.Name = "Dialog";
     this.StartPosition = FormStartPosition.CenterParent;

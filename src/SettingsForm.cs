@@ -47,7 +47,7 @@ public sealed class SettingsForm : Form
     {
         // An absent value reads as the empty-string default, and an absent key can read as null,
         // which Convert.ToString also turns into the empty string.
-        this.textBox3.Text = Convert.ToString(Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\", "HospitalServerName", (object)string.Empty));
+        this.textBox3.Text = Convert.ToString(Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\", "HospitalServerName", string.Empty));
         // A name already announced by another machine disables the confirm button until the text
         // is edited, since textBox3_TextChanged turns it back on.
         if (!this.IsNameUsedByOtherServer(this.textBox3.Text))
@@ -57,7 +57,7 @@ public sealed class SettingsForm : Form
         {
             TopMost = true
         };
-        int num1 = (int)MessageBox.Show((IWin32Window)owner, "医院网络名中不能含有下划线等字符，请重新输入网络服务器标识名称", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+        MessageBox.Show(owner, "医院网络名中不能含有下划线等字符，请重新输入网络服务器标识名称", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         owner.Dispose();
         this.button1.Enabled = false;
     }
@@ -71,9 +71,7 @@ public sealed class SettingsForm : Form
         // The wrapped lines, at most 70 wide, are joined with newlines into one label.
         while (index1 <= helpLines.Length - 1)
         {
-            Label label2 = this.label2;
-            string str = label2.Text + helpLines[index1] + "\n";
-            label2.Text = str;
+            this.label2.Text += helpLines[index1] + "\n";
             ++index1;
         }
         this.radioButton1.Text = "数据库存放在医生自己的电脑上";
@@ -86,8 +84,7 @@ public sealed class SettingsForm : Form
         this.label4.Text = string.Empty;
         for (int index3 = 0; index3 <= index2; ++index3)
         {
-            Label label4 = this.label4;
-            label4.Text = label4.Text + noteLines[index3] + "\n";
+            this.label4.Text += noteLines[index3] + "\n";
         }
         this.label3.Text = "使用这台服务器的客户端电脑名称：";
         this.textBox2.Enabled = false;
@@ -118,14 +115,14 @@ public sealed class SettingsForm : Form
             {
                 TopMost = true
             };
-            int num1 = (int)MessageBox.Show((IWin32Window)owner, "医院网络名中不能含有下划线等字符，请重新输入网络服务器标识名称", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            MessageBox.Show(owner, "医院网络名中不能含有下划线等字符，请重新输入网络服务器标识名称", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             owner.Dispose();
         }
         else
         {
             // The name is written before the service is stopped, so the restarted service starts
             // with it.
-            Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\", "HospitalServerName", (object)this.textBox3.Text);
+            Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\", "HospitalServerName", this.textBox3.Text);
             ServiceController serviceController = new ServiceController("Study Server");
             Logger.LoggerClient.Log.LogInformation("StudyServerConfig", new string[1]
             {
@@ -159,7 +156,7 @@ public sealed class SettingsForm : Form
             });
             // DBInstance is written while the service is down, so the Start below uses the new
             // value.
-            Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\StudySQLService", "DBInstance", (object)this.textBox1.Text);
+            Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\StudySQLService", "DBInstance", this.textBox1.Text);
             try
             {
                 Logger.LoggerClient.Log.LogInformation("StudyServerConfig", new string[1]
@@ -200,8 +197,8 @@ public sealed class SettingsForm : Form
             // omgcc1, then the copy runs; when unchecked, both are cleared.
             if (this.checkBox1.Checked)
             {
-                Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\StudySQLService", "omgcc", (object)this.textBox2.Text);
-                Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\StudySQLService", "omgcc1", (object)"Study Server.EXE");
+                Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\StudySQLService", "omgcc", this.textBox2.Text);
+                Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\StudySQLService", "omgcc1", "Study Server.EXE");
                 // Must be assigned before ProgressForm is constructed.
                 SettingsForm.SelectedPath = this.textBox2.Text;
                 // The application exits only if the copy finished; otherwise this form stays open.
@@ -216,8 +213,8 @@ public sealed class SettingsForm : Form
             }
             else
             {
-                Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\StudySQLService", "omgcc", (object)string.Empty);
-                Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\StudySQLService", "omgcc1", (object)string.Empty);
+                Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\StudySQLService", "omgcc", string.Empty);
+                Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + CMCCommonDefs.GetSharedComponentsRegistryRoot() + "\\StudySQLService", "omgcc1", string.Empty);
                 this.Close();
             }
         }
@@ -240,7 +237,7 @@ public sealed class SettingsForm : Form
     private bool IsNameUsedByOtherServer(string name)
     {
         Finder finder = new Finder();
-        Finder.LookupItem[] servers = (Finder.LookupItem[])null;
+        Finder.LookupItem[] servers = null;
         int polls = 0;
         finder.Run = true;
         try
@@ -259,7 +256,7 @@ public sealed class SettingsForm : Form
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
                 Thread.Sleep(100);
@@ -267,7 +264,7 @@ public sealed class SettingsForm : Form
             }
             while (polls < 50);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
         }
         finally
@@ -294,7 +291,7 @@ public sealed class SettingsForm : Form
                     return true;
                 foreach (IPAddress ownAddress in ownAddresses)
                 {
-                    if (candidate.Equals((object)ownAddress))
+                    if (candidate.Equals(ownAddress))
                         return true;
                 }
             }
@@ -452,18 +449,18 @@ public sealed class SettingsForm : Form
         this.AutoScaleMode = AutoScaleMode.Dpi;
         this.BackColor = Color.AliceBlue;
         this.ClientSize = new Size(364, 260);
-        this.Controls.Add((Control)this.label5);
-        this.Controls.Add((Control)this.textBox3);
-        this.Controls.Add((Control)this.checkBox1);
-        this.Controls.Add((Control)this.label4);
-        this.Controls.Add((Control)this.label3);
-        this.Controls.Add((Control)this.textBox2);
-        this.Controls.Add((Control)this.label2);
-        this.Controls.Add((Control)this.label1);
-        this.Controls.Add((Control)this.button1);
-        this.Controls.Add((Control)this.textBox1);
-        this.Controls.Add((Control)this.radioButton2);
-        this.Controls.Add((Control)this.radioButton1);
+        this.Controls.Add(this.label5);
+        this.Controls.Add(this.textBox3);
+        this.Controls.Add(this.checkBox1);
+        this.Controls.Add(this.label4);
+        this.Controls.Add(this.label3);
+        this.Controls.Add(this.textBox2);
+        this.Controls.Add(this.label2);
+        this.Controls.Add(this.label1);
+        this.Controls.Add(this.button1);
+        this.Controls.Add(this.textBox1);
+        this.Controls.Add(this.radioButton2);
+        this.Controls.Add(this.radioButton1);
         this.FormBorderStyle = FormBorderStyle.Fixed3D;
         this.Name = "MainForm";
         this.Text = "内网服务器设置程序";
